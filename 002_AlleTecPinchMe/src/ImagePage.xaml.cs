@@ -185,9 +185,13 @@ namespace AlleTec.PinchMe
 
 		public void DisplayCenterMarker()
 		{
+			_ellipseContainer.HorizontalOffset = _ellipseRectangle.X + (_ellipseRectangle.Width - _markerEllipse.Width) / 2;
+			_ellipseContainer.VerticalOffset = _ellipseRectangle.Y + (_ellipseRectangle.Height - _markerEllipse.Height) / 2;
+			_ellipseContainer.IsOpen = true;
 		}
 		public void HideCenterMarker()
 		{
+			_ellipseContainer.IsOpen = false;
 		}
 
 
