@@ -33,9 +33,9 @@ namespace AlleTec.ImageLibrary.Example
             }
 
             ImagePinch pinch = new ImagePinch(pixels, height, width);
+            double[] numbers = new double[5];
             for (int i = 2; i < args.Length; i++)
             {
-                double[] numbers = new double[5];
                 if (args[i] == "undo")
                 {
                     pinch.Undo();
