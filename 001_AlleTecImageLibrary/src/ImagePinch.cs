@@ -394,9 +394,9 @@ namespace AlleTec.ImageLibrary
 		    double f, d;
 		    // Example: with Pinch 0.5 and Radius 1, a pixel at half the radius gets f 0.25 and d =
 		    // 1 + 0.5 × 0.75², about 1.28. It samples 28 % farther out, drawing content toward the
-		    // center; a negative Pinch samples closer in. With Radius 1, d is 1 at the circle's
-		    // edge, so the border meets the untouched area.
-		    f = distance / pinchRadius / radius2;
+		    // center; a negative Pinch samples closer in. Radius is already in radius2, so d is 1
+		    // at the circle's edge, and the border meets the untouched area.
+		    f = distance / radius2;
 		    double fOld = 1 - f;
 		    d = 1.0f + pinch * fOld*fOld;
 		    dx = dx*d;

@@ -2,7 +2,7 @@
  * Keeps a bounded undo history of edited rectangles. UndoEntry copies the part of a selection
  * inside the image into its own array and can write it back at the same place. History adds one
  * entry per edit, drops the oldest beyond HistoryEntryCount and reverts the newest on undo. It
- * also holds a full copy of the image, taken when the list was empty.
+ * also holds a full copy of the image, taken before the first edit.
  */
 using System.Collections.Generic;
 using System.Windows;
@@ -116,17 +116,16 @@ namespace AlleTec.ImageLibrary
         public void CreateSnapshot(int[] OriginalPixels, int OriginalWidth, int OriginalHeight, Rect Bounds)
         {
 
-            // The full copy is refreshed whenever the list is empty, including after every entry
-            // has been undone. It is therefore the image as it stood before the first edit since
-            // then.
-            if (_historyList.Count == 0)
+            // The full copy is taken once, before the first edit, so Reset still reaches it after
+            // entries have been dropped at the limit or undone.
+            if (_originalPixels == null)
             {
                 _originalPixels = (int[])OriginalPixels.Clone();
             }
 
-            // At the limit the oldest entry is dropped, and its pixels can no longer be restored
-            // by undo.
-            if (_historyList.Count == _historyEntryCount)
+            // At the limit the oldest entries are dropped, and their pixels can no longer be
+            // restored by undo.
+            while (_historyList.Count > 0 && _historyList.Count >= _historyEntryCount)
             {
                 _historyList.RemoveAt(0);
             }
@@ -151,7 +150,7 @@ namespace AlleTec.ImageLibrary
 
         public int[] GetOriginalImage()
         {
-            // Clearing the entries means the next snapshot takes a new full copy.
+            // Clearing the entries leaves Undo nothing to revert past the reset.
             _historyList.Clear();
 
             return _originalPixels;

@@ -112,6 +112,28 @@ namespace AlleTec.ImageLibrary.Tests
             Assert.Equal(before, pinch.NewImage);
             pinch.Undo();
             Assert.Equal(before, pinch.NewImage);
+
+            // Six runs and six undos leave the first run in the picture, as only five are kept.
+            for (int run = 0; run < 6; run++)
+            {
+                pinch.Run(new ImagePinchParams(0, 0.5, 1), new Rect(run * 4, run * 2, 16, 16));
+            }
+            for (int undo = 0; undo < 6; undo++)
+            {
+                pinch.Undo();
+            }
+            pinch.Run(new ImagePinchParams(0, -0.5, 1), new Rect(10, 8, 16, 16));
+            pinch.Reset();
+            Assert.Equal(before, pinch.NewImage);
+        }
+
+        [Fact]
+        public void RadiusScalesTheCircleAndItsEdgeMeetsTheUntouchedArea()
+        {
+            // A Radius of 0.25 halves the circle, so the pinch is the one of a selection half as wide.
+            ImagePinch pinch = new ImagePinch(Pattern(), Height, Width);
+            pinch.Run(new ImagePinchParams(0, 0.5, 0.25), new Rect(5, 5, 21, 21));
+            Assert.Equal(Pinched(0.5, new Rect(10, 10, 11, 11)), pinch.NewImage);
         }
 
         [Fact]

@@ -445,7 +445,14 @@ namespace AlleTec.PinchMe
 			Stream stream = new MemoryStream();
 
 			var w = _Img;
-			w.SaveJpeg(stream, w.PixelWidth, w.PixelHeight, 0, 85);
+			// The bitmap may only be read on the UI thread; this worker waits for the encoding.
+			var encoded = new ManualResetEvent(false);
+			Deployment.Current.Dispatcher.BeginInvoke(() =>
+			                                          	{
+			                                          		w.SaveJpeg(stream, w.PixelWidth, w.PixelHeight, 0, 85);
+			                                          		encoded.Set();
+			                                          	});
+			encoded.WaitOne();
 			stream.Position = 0;
 			lib.SavePicture("Pinched_" + GetID(), stream);
 
@@ -460,25 +467,27 @@ namespace AlleTec.PinchMe
 
 		private int GetID()
 		{
-			var store = IsolatedStorageFile.GetUserStoreForApplication();
-			var id = 0;
-			if (store.FileExists(SettingsFile))
+			using (var store = IsolatedStorageFile.GetUserStoreForApplication())
 			{
-				var stream = store.OpenFile(SettingsFile, FileMode.Open);
-				var reader = new StreamReader(stream);
-				id = int.Parse(reader.ReadLine());
-				reader.Close();
-				stream.Close();
+				var id = 0;
+				if (store.FileExists(SettingsFile))
+				{
+					using (var stream = store.OpenFile(SettingsFile, FileMode.Open))
+					using (var reader = new StreamReader(stream))
+					{
+						id = int.Parse(reader.ReadLine());
+					}
+				}
+				id++;
+
+				var newstream = store.OpenFile(SettingsFile, FileMode.Create);
+				var writer = new StreamWriter(newstream);
+				writer.Write(id);
+				writer.Close();
+				newstream.Close();
+
+				return id;
 			}
-			id++;
-
-			var newstream = store.OpenFile(SettingsFile, FileMode.Create);
-			var writer = new StreamWriter(newstream);
-			writer.Write(id);
-			writer.Close();
-			newstream.Close();
-
-			return id;
 		}
 
 		private void WriteID()
@@ -572,7 +581,7 @@ namespace AlleTec.PinchMe
 		{
 			try
 			{
-				if (!_pinchInProgress)
+				if (!_pinchInProgress && !_applyingPinch)
 					if (this._Img != null)
 					{
 						this._pinch.Undo();
@@ -594,7 +603,7 @@ namespace AlleTec.PinchMe
 		{
 			try
 			{
-				if (!_pinchInProgress)
+				if (!_pinchInProgress && !_applyingPinch)
 					if (this._Img != null)
 					{
 						this._pinch.Reset();
