@@ -7,7 +7,6 @@
  * builds on the current result.
  */
 using System;
-using System.Linq;
 using System.Windows;
 
 namespace AlleTec.ImageLibrary
@@ -92,10 +91,10 @@ namespace AlleTec.ImageLibrary
         /// Both fields start as the very array passed in; Run clones before writing. Note that
         /// height comes before width in the parameter list.
         /// </summary>
-        public ImagePinch(int[] bitmap, int ImageHeigth, int ImageWidht)
+        public ImagePinch(int[] bitmap, int ImageHeight, int ImageWidth)
         {
-            _imageWidth = ImageWidht;
-            _imageHeight = ImageHeigth;
+            _imageWidth = ImageWidth;
+            _imageHeight = ImageHeight;
             original = bitmap;
             canvas = bitmap;
         }
@@ -170,12 +169,12 @@ namespace AlleTec.ImageLibrary
             sel_x2 = sel_x1 + sel_width;
             sel_y2 = sel_y1 + sel_height;
 
-            cen_x = (double)(sel_x1 + sel_x2 - 1) / 2.0;
-            cen_y = (double)(sel_y1 + sel_y2 - 1) / 2.0;
+            cen_x = (sel_x1 + sel_x2 - 1) / 2.0;
+            cen_y = (sel_y1 + sel_y2 - 1) / 2.0;
 
             // Half-extents of the selection: 101 by 51 pixels gives cx 50 and cy 25.
-            cx = (double)(sel_width - 1) / 2.0;
-            cy = (double)(sel_height - 1) / 2.0;
+            cx = (sel_width - 1) / 2.0;
+            cy = (sel_height - 1) / 2.0;
 
             // The shorter axis is stretched so the ellipse inside the selection becomes a circle
             // of radius max(cx, cy). With cx 50 and cy 25, scale_y is 2, so the top pixel of the
