@@ -108,19 +108,11 @@ namespace AlleTec.PinchMe
 					{
 						multiTouch.IsTranslateEnabled = true;
 						multiTouch.IsScaleEnabled = true;
-						double height;
-						double width;
-						
-						unchecked
+						double heightRatio = (double)_Img.PixelHeight / _Img.PixelWidth;
+						double width = this.ContentPanel.RenderSize.Width / 2;
+						if (heightRatio > 1)
 						{
-							height = (double)_Img.PixelHeight / (double)_Img.PixelWidth;
-						}
-						{
-							width = this.ContentPanel.RenderSize.Width / 2;
-						}
-						if (height > 1)
-						{
-							width *= height;
+							width *= heightRatio;
 						}
 						
 						multiTouch.Move(new Point(this.ContentPanel.RenderSize.Width / 2, this.ContentPanel.RenderSize.Height / 2), 0, width);
@@ -143,7 +135,7 @@ namespace AlleTec.PinchMe
 					if (pictures.Count > 0)
  						pictures[0].GetThumbnail();
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					if (_pictureTakeMode)
 					{
@@ -246,8 +238,8 @@ namespace AlleTec.PinchMe
 					return;
 				}
 
-				System.Windows.Point p1 = new System.Windows.Point();
-				System.Windows.Point p2 = new Point();
+				Point p1 = new Point();
+				Point p2 = new Point();
 
 				p1.X = collection[0].Position.X;
 				p1.Y = collection[0].Position.Y;
@@ -264,7 +256,7 @@ namespace AlleTec.PinchMe
 				p1 = new Point(center.X - halfdist, center.Y - halfdist);
 				p2 = new Point(center.X + halfdist, center.Y + halfdist);
 
-				var newRect = new Rect(p1.X, p1.Y, (double)(p2.X - p1.X), (double)(p2.Y - p1.Y));
+				var newRect = new Rect(p1.X, p1.Y, p2.X - p1.X, p2.Y - p1.Y);
 				_ellipseRectangle = newRect;
 				ellipse1.Height = newRect.Height;
 				ellipse1.Width = newRect.Width;
@@ -295,39 +287,30 @@ namespace AlleTec.PinchMe
 		{
 			try
 			{
-				var imageRect = new Rect(this.image1.Margin.Left, this.image1.Margin.Top, this.image1.Width, this.image1.Height);
-				var ellipseRect = new Rect(this.ellipse1.Margin.Left, this.ellipse1.Margin.Top, this.ellipse1.Width, this.ellipse1.Height);
-
-				imageRect = new Rect(0, 0, _Img.PixelWidth, _Img.PixelHeight);
-
 				double controlRatio, imageRatio, scale;
-				{
-					controlRatio = ((double)this.image1.ActualWidth / (double)this.image1.ActualHeight);
-				}
-				{
-					imageRatio = ((double)_Img.PixelWidth / (double)_Img.PixelHeight);
-				}
+				controlRatio = this.image1.ActualWidth / this.image1.ActualHeight;
+				imageRatio = (double)_Img.PixelWidth / _Img.PixelHeight;
 				if (imageRatio > controlRatio)
 					scale = _Img.PixelWidth / this.image1.ActualWidth;
 				else
 					scale = _Img.PixelHeight / this.image1.ActualHeight;
 
 				double newwidth, newheight;
-				newwidth = (double)_Img.PixelWidth / scale;
-				newheight = (double)_Img.PixelHeight / scale;
+				newwidth = _Img.PixelWidth / scale;
+				newheight = _Img.PixelHeight / scale;
 
-				imageRect = new Rect(_centerImage.X - newwidth / 2, _centerImage.Y - newheight / 2, newwidth, newheight);
+				var imageRect = new Rect(_centerImage.X - newwidth / 2, _centerImage.Y - newheight / 2, newwidth, newheight);
 
 
-				var selectList = new
+				var pixelSelection = new
 				{
-					Left = (int)((double)(_ellipseRectangle.Left - imageRect.Left) * scale),
-					Top = (int)((double)(_ellipseRectangle.Top - imageRect.Top) * scale),
-					Width = (int)((double)(_ellipseRectangle.Width) * scale),
-					Height = (int)((double)(_ellipseRectangle.Height) * scale),
+					Left = (int)((_ellipseRectangle.Left - imageRect.Left) * scale),
+					Top = (int)((_ellipseRectangle.Top - imageRect.Top) * scale),
+					Width = (int)(_ellipseRectangle.Width * scale),
+					Height = (int)(_ellipseRectangle.Height * scale),
 				};
 
-				var selection = new Rect((double)selectList.Left, (double)selectList.Top, (double)selectList.Width, (double)selectList.Height);
+				var selection = new Rect(pixelSelection.Left, pixelSelection.Top, pixelSelection.Width, pixelSelection.Height);
 
 				return selection;
 			}
@@ -383,7 +366,6 @@ namespace AlleTec.PinchMe
 					{
 						progressBar.Visibility = Visibility.Visible;
 					});
-					DateTime now = DateTime.Now;
 
 					_pinch.Run(new ImagePinchParams(0, _pinchStrength, 1), this._selectionRectangle);
 
@@ -415,7 +397,6 @@ namespace AlleTec.PinchMe
 		{
 			WriteableBitmap newimage = new WriteableBitmap(_Img.PixelWidth, _Img.PixelHeight);
 			Buffer.BlockCopy(_pinch.NewImage, 0, newimage.Pixels, 0, newimage.Pixels.Length * 4);
-			_Img = null;
 			_Img = newimage;
 
 			image1.Source = _Img;
